@@ -304,8 +304,8 @@ namespace cutoutMub
                     fs = new FileStream(mub_files[i], FileMode.Open, FileAccess.Read);
 
                     /*ラベルとして使う　曲名は引数から生成して可能な限りユニークになるように*/
-                    label_base = mub_files[i].ToString();
-                    label_base = label_base.Substring(0, label_base.IndexOf('.'));
+                    label_base = Path.GetRelativePath(".", Path.ChangeExtension(mub_files[i], null));
+                    label_base = label_base.Replace('.', '_').Replace('/', '_').Replace('\\', '_');
 
                     int length = (int)fs.Length;
                     /* バイト配列の作成 */

@@ -104,6 +104,20 @@ namespace cutoutMub.Tests
                 "\t{{ MUB_SEID_NONE, MUB_SEID_song2_E, MUB_SEID_NONE }},\n};", c);
         }
 
+        /* ラベルは拡張子を除いたパス名、フォルダとドットは _ にする */
+        [Fact]
+        public void LabelsFromPathNames()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "se"));
+            File.WriteAllText(Path.Combine(dir, "list.txt"), "./song.v1.mub\nse/song.v2.mub\n");
+            File.WriteAllBytes(Path.Combine(dir, "song.v1.mub"), Mub(new byte[] { 0x11, 0x12 }, null, null));
+            File.WriteAllBytes(Path.Combine(dir, "se", "song.v2.mub"), Mub(new byte[] { 0x11, 0x12 }, null, null));
+
+            Run("list.txt");
+
+            Assert.Contains("enum{\n\tMUB_SEID_song_v1_D,\n\tMUB_SEID_se_song_v2_D,\n\tMUB_SEID_NUM\n", Read("mucom88mdz_se.h"));
+        }
+
         [Fact]
         public void MergesTextSe()
         {
