@@ -404,27 +404,24 @@ namespace cutoutMub
             int se_ch_bit = 0;
 
             /*トラックからのSE切り出し*/
-            int start_idx = ch_addr_table[3];
-            int end_idx = ch_addr_table[4];
-
-            if ((end_idx - start_idx) > 1)
+            if ((ch_addr_table[(int)CHDEF.SSG_E] - ch_addr_table[(int)CHDEF.SSG_D]) > 1)
             {
-                OutputMusicalScore(buf, ch_addr_table[3], ch_addr_table[4],0);
+                OutputMusicalScore(buf, ch_addr_table[(int)CHDEF.SSG_D], ch_addr_table[(int)CHDEF.SSG_E],0);
                 se_ch_num++;
                 se_ch_bit |= 1;
             }
 
 
-            if ((ch_addr_table[5] - ch_addr_table[4]) > 1)
+            if ((ch_addr_table[(int)CHDEF.SSG_F] - ch_addr_table[(int)CHDEF.SSG_E]) > 1)
             {
-                OutputMusicalScore(buf, ch_addr_table[4], ch_addr_table[5],1);
+                OutputMusicalScore(buf, ch_addr_table[(int)CHDEF.SSG_E], ch_addr_table[(int)CHDEF.SSG_F],1);
                 se_ch_num++;
                 se_ch_bit |= 2;
             }
 
-            if ((ch_addr_table[6] - ch_addr_table[5]) > 1)
+            if ((ch_addr_table[(int)CHDEF.RYTHM_G] - ch_addr_table[(int)CHDEF.SSG_F]) > 1)
             {
-                OutputMusicalScore(buf, ch_addr_table[5], ch_addr_table[6],2);
+                OutputMusicalScore(buf, ch_addr_table[(int)CHDEF.SSG_F], ch_addr_table[(int)CHDEF.RYTHM_G],2);
                 se_ch_num++;
                 se_ch_bit |= 4;
             }
