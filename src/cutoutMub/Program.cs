@@ -96,7 +96,7 @@ namespace cutoutMub
                 {
                     /* :で区切り先頭部分がラベル*/
                     string label = line.Substring(0, line.IndexOf(':'));
-                    AsmLabel.Add(label.ToString());
+                    AsmLabel.Add(label);
                     AsmDat.Add(label + ":\n");
 
                     Text_se_num++;
@@ -245,7 +245,7 @@ namespace cutoutMub
 
         public static void ParseListFile(string[] args)
         {
-            string list_fname = args[0].ToString();
+            string list_fname = args[0];
 
             /*listファイル */
             if (File.Exists(list_fname))
@@ -446,16 +446,16 @@ namespace cutoutMub
             switch(channel)
             {
                 case 0:
-                    AsmLabel.Add(label_base.ToString() + "_D");
-                    AsmDat.Add(label_base.ToString() + "_D:\n");
+                    AsmLabel.Add(label_base + "_D");
+                    AsmDat.Add(label_base + "_D:\n");
                     break;
                 case 1:
-                    AsmLabel.Add(label_base.ToString() + "_E");
-                    AsmDat.Add(label_base.ToString() + "_E:\n");
+                    AsmLabel.Add(label_base + "_E");
+                    AsmDat.Add(label_base + "_E:\n");
                     break;
                 case 2:
-                    AsmLabel.Add(label_base.ToString() + "_F");
-                    AsmDat.Add(label_base.ToString() + "_F:\n");
+                    AsmLabel.Add(label_base + "_F");
+                    AsmDat.Add(label_base + "_F:\n");
                     break;
             }
          
@@ -517,17 +517,17 @@ namespace cutoutMub
             switch (num)
             {
                 case 1:
-                    ret = (uint)buf[pointer++];
+                    ret = buf[pointer++];
                     break;
                 case 2:
-                    ret |= (uint)buf[pointer++];
-                    ret |= (uint)((uint)buf[pointer++] << 8);
+                    ret |= buf[pointer++];
+                    ret |= (uint)buf[pointer++] << 8;
                     break;
                 case 4:
-                    ret |= (uint)(uint)buf[pointer++];
-                    ret |= (uint)((uint)buf[pointer++] << 8);
-                    ret |= (uint)((uint)buf[pointer++] << 16);
-                    ret |= (uint)((uint)buf[pointer++] << 24);
+                    ret |= buf[pointer++];
+                    ret |= (uint)buf[pointer++] << 8;
+                    ret |= (uint)buf[pointer++] << 16;
+                    ret |= (uint)buf[pointer++] << 24;
                     break;
 
             }
