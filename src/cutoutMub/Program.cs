@@ -311,9 +311,8 @@ namespace cutoutMub
                     /* バイト配列の作成 */
                     byte[] bin = new byte[length];
 
-                    int res_length = length, offset = 0, read_id = 0;
                     /*サイズの取得と確保*/
-                    fs.Read(bin, offset, res_length);
+                    fs.Read(bin, 0, length);
 
 
                     /****************************************************/
